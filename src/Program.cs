@@ -22,7 +22,7 @@ static class Program
 				Dialogs.Show("already_open", MessageBoxButtons.OK, MessageBoxIcon.Information);
 				return;
 			}
-			if (Environment.OSVersion.Version.Major < 10)
+			if (OperatingSystem.IsWindows() && Environment.OSVersion.Version.Major < 10)
 			{
 				Dialogs.Show("old_windows", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				return;

@@ -6,4 +6,6 @@ namespace MiteTec.Agent.Core;
 public sealed class AgentError : Exception
 {
     public string Code { get; }
+
+    public AgentError(string code, string? message = null) : base(message ?? code) => Code = code;
 }

@@ -92,7 +92,7 @@ public static class Updater
         response.EnsureSuccessStatusCode();
         // Without a length, progress is never raised while downloading.
         var total = response.Content.Headers.ContentLength ?? 0;
-        await using var source = await response.Content.ReadAsStreamAsync();
+        using var source = await response.Content.ReadAsStreamAsync();
         using var memory = new MemoryStream();
         var buffer = new byte[81920];
         long received = 0;

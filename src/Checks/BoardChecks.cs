@@ -217,7 +217,7 @@ public static class BoardChecks
     }
 
     /// <summary>Vector work on every core until asked to stop, a short rest each cycle.</summary>
-    static void Burn(CancellationToken stop)
+    internal static void Burn(CancellationToken stop)
     {
         var a = new Vector<double>(1.0001);
         var b = new Vector<double>(1.0000001);

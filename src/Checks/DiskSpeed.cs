@@ -126,9 +126,9 @@ public static class DiskSpeed {
     static FileStream Open(string file, FileMode mode, FileAccess access, FileOptions extra) {
         var options = extra;
         if (OperatingSystem.IsWindows()) options |= NoBuffering;
-        // bufferSize 0 turns off FileStream's own buffering, so each call reaches the system with
-        // the aligned buffer as given.
-        var stream = new FileStream(file, mode, access, FileShare.None, bufferSize: 0, options);
+        // bufferSize 1 turns off FileStream's own buffering, so each call reaches the system with
+        // the aligned buffer as given (0 would too on .NET, but .NET Framework refuses it).
+        var stream = new FileStream(file, mode, access, FileShare.None, bufferSize: 1, options);
         if (OperatingSystem.IsMacOS()) fcntl(stream.SafeFileHandle.DangerousGetHandle(), MacNoCache, 1);
         return stream;
     }

@@ -33,6 +33,9 @@ public sealed class WindowsPlatform : IPlatform
 		"power" => BoardChecks.PowerSupply(cancel, live, progress),
 		"mdm" => Task.FromResult(LockChecks.Mdm()),
 		"firmware_lock" => Task.FromResult(LockChecks.FirmwareLock()),
+		"battery" => BatteryCheck.Run(cancel, live),
+		"cpu" => CpuCheck.Run(cancel, live, progress),
+		"disks" => Task.FromResult(DiskCheck.Run()),
 		_ => Task.FromResult(CheckResult.Skipped("no automatic check named " + key + " on this system")),
 	};
 

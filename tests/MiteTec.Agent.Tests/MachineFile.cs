@@ -14,7 +14,13 @@ public sealed class MachineFile : IDisposable
 		Environment.SetEnvironmentVariable("WMI_MACHINE", _file);
 	}
 
-	public void Write(JsonObject machine) => File.WriteAllText(_file, machine.ToJsonString());
+	/// <summary>Replaced whole, so a check reading it meanwhile sees the old machine or the new one.</summary>
+	public void Write(JsonObject machine)
+	{
+		File.WriteAllText(_file + ".new", machine.ToJsonString());
+		if (File.Exists(_file)) File.Replace(_file + ".new", _file, null);
+		else File.Move(_file + ".new", _file);
+	}
 
 	/// <summary>A machine of copies of the classes given for each namespace, and of its event logs.</summary>
 	public static JsonObject Of(JsonObject? cimv2 = null, JsonObject? wmi = null, JsonObject? storage = null, JsonObject? events = null) => new()

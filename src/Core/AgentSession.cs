@@ -51,6 +51,8 @@ public sealed class AgentSession
     private readonly object _batteryLock = new();
     private JsonArray _batterySamples = new();
     private string _pairKind = "pair";
+    /// <summary>Set when a pairing that is not an "account" one was approved: its token lasts one inspection.</summary>
+    private bool _approvedForOneRun;
     private string _localCode = "";
     private JsonObject _localChecks = new();
 
@@ -806,6 +808,7 @@ public sealed class AgentSession
             TokenStore.ForAccount(_paths).Save(token);
             _digital = true;
         }
+        _approvedForOneRun = _pairKind != "account";
         _account = me.Data!.AsObject();
         // Cleared, so a further poll answers "no_pairing" instead of reusing a session that has
         // been used up.
@@ -1028,6 +1031,13 @@ public sealed class AgentSession
 
     private void ForgetDigitalApproval()
     {
+        if (!_approvedForOneRun) return;
+        // As UseDrive does: the next "state" starts again from what is stored.
+        _approvedForOneRun = false;
+        _heartbeat?.Dispose();
+        _heartbeat = null;
+        _api!.UseToken(null);
+        _account = null;
     }
 
     /// <summary>

@@ -86,6 +86,25 @@ public class CheckTests
 	}
 
 	[Fact]
+	public void PowerHoldsUnderFullLoadAndCountsSuddenShutdowns()
+	{
+		JsonObject Shutdown(int daysAgo) => new()
+		{
+			["Provider"] = "Microsoft-Windows-Kernel-Power", ["EventID"] = 41, ["TimeCreated"] = DateTime.UtcNow.AddDays(-daysAgo).ToString("O"),
+		};
+		using var machine = new MachineFile(Of(
+			new JsonObject { ["Win32_Battery"] = Rows(new JsonObject { ["EstimatedChargeRemaining"] = 90, ["BatteryStatus"] = 2 }) },
+			new JsonObject { ["BatteryStatus"] = Rows(new JsonObject { ["PowerOnline"] = true, ["ChargeRate"] = 45000, ["Voltage"] = 17100 }) },
+			events: new JsonObject { ["System"] = Rows(Shutdown(2), Shutdown(9), Shutdown(20), Shutdown(45)) }));
+		var result = RunAuto("power");
+		Assert.Equal("failed", result["status"]!.GetValue<string>());
+		Assert.Equal("stable under load · 3 sudden shutdowns in 30 days", result["summary"]!.GetValue<string>());
+		Assert.Equal("laptop", result["data"]!["device_kind"]!.GetValue<string>());
+		Assert.False(result["data"]!["power_lost_under_load"]!.GetValue<bool>());
+		Assert.Equal(45.0, result["data"]!["samples"]![0]!["rate_w"]!.GetValue<double>());
+	}
+
+	[Fact]
 	public void AnUnhealthyDriveFailsAndTheSpeedIsMeasured()
 	{
 		using var machine = new MachineFile(Of(storage: new JsonObject

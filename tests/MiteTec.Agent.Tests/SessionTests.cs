@@ -53,6 +53,22 @@ public class SessionTests
 	}
 
 	[Fact]
+	public void PlansAreNamedInTheProgramsLanguage()
+	{
+		using var api = new Api();
+		using var agent = new Agent(api.ApiUrl);
+		var before = ProgramTexts.Language;
+		try
+		{
+			agent.Ask("language", new JsonObject { ["iso"] = "ar" });
+			var plans = agent.Ask("plans")["plans"]!.AsArray().Select(plan => plan!["name"]!.GetValue<string>());
+			// A plan with no Arabic name keeps its English one.
+			Assert.Equal(new[] { "البداية", "المتجر", "Unlimited" }, plans);
+		}
+		finally { ProgramTexts.Save(agent.Paths, before); }
+	}
+
+	[Fact]
 	public void PreferencesAndPicksKeepOnlyTheirKeys()
 	{
 		using var agent = new Agent();

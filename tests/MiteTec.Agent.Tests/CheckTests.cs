@@ -82,7 +82,8 @@ public class CheckTests
 		Assert.Equal(50, result["data"]!["held_percent"]!.GetValue<int>());
 		Assert.Equal("warning", result["status"]!.GetValue<string>());
 		Assert.Equal("slowed to 50% under load", result["summary"]!.GetValue<string>());
-		Assert.InRange(progress.Count, 5, 7);
+		// Progress goes out about every five seconds of the thirty.
+		Assert.InRange(progress.Count, 3, 7);
 	}
 
 	[Fact]

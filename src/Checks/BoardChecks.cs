@@ -159,7 +159,7 @@ public static class BoardChecks
         var slots = Wmi.Query("SELECT SlotDesignation, CurrentUsage FROM Win32_SystemSlot");
         // With no slots reported, both slot keys are left out.
         if (slots.Count == 0) return;
-        var used = slots.Count(slot => Wmi.Number(slot, "CurrentUsage") == 3);
+        var used = slots.Count(slot => Wmi.Number(slot, "CurrentUsage") == 4);
         result.Data["expansion_slots"] = slots.Count;
         result.Data["expansion_slots_used"] = used;
     }

@@ -120,13 +120,20 @@ public class HardwareTests
 	[Fact]
 	public void TheMotherboardCountsHardwareErrorsOfTheLastThirtyDays()
 	{
-		var board = new JsonObject { ["Win32_BaseBoard"] = Rows(new JsonObject { ["Manufacturer"] = "LENOVO", ["Product"] = "20XW" }) };
+		var board = new JsonObject
+		{
+			["Win32_BaseBoard"] = Rows(new JsonObject { ["Manufacturer"] = "LENOVO", ["Product"] = "20XW" }),
+			// An SSD slot in use (4) and two available (3).
+			["Win32_SystemSlot"] = Rows(new JsonObject { ["CurrentUsage"] = 4 }, new JsonObject { ["CurrentUsage"] = 3 }, new JsonObject { ["CurrentUsage"] = 3 }),
+		};
 		using var machine = new MachineFile(Of(board, events: new JsonObject { ["System"] = Rows(Whea(1), Whea(2), Whea(3), Whea(4), Whea(29), Whea(31)) }));
 		using var agent = Inspecting();
 
 		var failed = RunAuto(agent, "motherboard");
 		Assert.Equal("failed", failed["status"]!.GetValue<string>());
 		Assert.Equal(5, failed["data"]!["hardware_errors_30_days"]!.GetValue<long>());
+		Assert.Equal(3, failed["data"]!["expansion_slots"]!.GetValue<int>());
+		Assert.Equal(1, failed["data"]!["expansion_slots_used"]!.GetValue<int>());
 
 		machine.Write(Of(board, events: new JsonObject { ["System"] = Rows(Whea(1), Whea(40)) }));
 		var warned = RunAuto(agent, "motherboard");

@@ -74,16 +74,7 @@ public static class BoardChecks
         // The linked source stops the workers either when the 30 seconds end or on outside
         // cancellation.
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancel);
-        var workers = new List<Thread>();
-        for (var i = 0; i < Environment.ProcessorCount; i++)
-        {
-            // One background thread runs per logical processor, at below-normal priority so the
-            // sampling loop still gets scheduled. Background threads do not keep the process
-            // alive.
-            var thread = new Thread(() => Burn(stop.Token)) { IsBackground = true, Priority = ThreadPriority.BelowNormal };
-            thread.Start();
-            workers.Add(thread);
-        }
+        var workers = BurnEveryCore(stop.Token);
         var watch = Stopwatch.StartNew();
         var charger = 0;
         var lostUnderLoad = false;
@@ -216,8 +207,24 @@ public static class BoardChecks
         }
     }
 
+    /// <summary>Starts Burn on every logical processor; the caller joins the threads once it has stopped them.</summary>
+    internal static List<Thread> BurnEveryCore(CancellationToken stop)
+    {
+        var workers = new List<Thread>();
+        for (var i = 0; i < Environment.ProcessorCount; i++)
+        {
+            // One background thread runs per logical processor, at below-normal priority so the
+            // sampling loop still gets scheduled. Background threads do not keep the process
+            // alive.
+            var thread = new Thread(() => Burn(stop)) { IsBackground = true, Priority = ThreadPriority.BelowNormal };
+            thread.Start();
+            workers.Add(thread);
+        }
+        return workers;
+    }
+
     /// <summary>Vector work on every core until asked to stop, a short rest each cycle.</summary>
-    internal static void Burn(CancellationToken stop)
+    static void Burn(CancellationToken stop)
     {
         var a = new Vector<double>(1.0001);
         var b = new Vector<double>(1.0000001);

@@ -14,13 +14,7 @@ public static class CpuCheck
         var maxMhz = Wmi.Number(Wmi.First("SELECT MaxClockSpeed FROM Win32_Processor"), "MaxClockSpeed");
         live.Begin("cpu");
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancel);
-        var workers = new List<Thread>();
-        for (var i = 0; i < Environment.ProcessorCount; i++)
-        {
-            var thread = new Thread(() => BoardChecks.Burn(stop.Token)) { IsBackground = true, Priority = ThreadPriority.BelowNormal };
-            thread.Start();
-            workers.Add(thread);
-        }
+        var workers = BoardChecks.BurnEveryCore(stop.Token);
         var speeds = new List<double>();
         var watch = Stopwatch.StartNew();
         while (watch.Elapsed < TimeSpan.FromSeconds(30) && !cancel.IsCancellationRequested)

@@ -97,14 +97,7 @@ public static class BoardChecks
                 ["rate_w"] = watts,
                 ["volt"] = battery2?.VoltageMv is { } v ? Math.Round(v / 1000.0, 2) : null,
             });
-            // Progress is sent when the whole elapsed seconds are a multiple of five, about every
-            // fifth sample.
-            if ((int)watch.Elapsed.TotalSeconds % 5 == 0)
-                await progress(new JsonObject
-                {
-                    ["status"] = "running",
-                    ["data"] = new JsonObject { ["samples"] = live.Copy() },
-                });
+            await SendProgress(watch, live, progress);
         }
         stop.Cancel();
         // Each join waits at most two seconds. Workers see the stop only between 50000-iteration
@@ -205,6 +198,19 @@ public static class BoardChecks
         {
             return -1;
         }
+    }
+
+    /// <summary>The samples so far, as a running result, on every fifth second of a live run.</summary>
+    internal static async Task SendProgress(Stopwatch watch, LiveSamples live, Func<JsonObject, Task> progress)
+    {
+        // Progress is sent when the whole elapsed seconds are a multiple of five, about every
+        // fifth sample.
+        if ((int)watch.Elapsed.TotalSeconds % 5 == 0)
+            await progress(new JsonObject
+            {
+                ["status"] = "running",
+                ["data"] = new JsonObject { ["samples"] = live.Copy() },
+            });
     }
 
     /// <summary>Starts Burn on every logical processor; the caller joins the threads once it has stopped them.</summary>

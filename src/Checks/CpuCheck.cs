@@ -27,12 +27,7 @@ public static class CpuCheck
             var mhz = Math.Round(performance * maxMhz / 100.0);
             speeds.Add(mhz);
             live.Add(new JsonObject { ["t"] = (int)Math.Round(watch.Elapsed.TotalSeconds), ["mhz"] = mhz });
-            if ((int)watch.Elapsed.TotalSeconds % 5 == 0)
-                await progress(new JsonObject
-                {
-                    ["status"] = "running",
-                    ["data"] = new JsonObject { ["samples"] = live.Copy() },
-                });
+            await BoardChecks.SendProgress(watch, live, progress);
         }
         stop.Cancel();
         foreach (var thread in workers) thread.Join(2000);

@@ -92,6 +92,7 @@ public sealed class WindowsPlatform : IPlatform
 		{
 			NotifyIcon icon = new() { Icon = System.Drawing.SystemIcons.Information, Visible = true };
 			icon.BalloonTipClosed += (_, _) => icon.Dispose();
+			icon.BalloonTipClicked += (_, _) => icon.Dispose();
 			icon.ShowBalloonTip(5000, title, text, ToolTipIcon.Info);
 		});
 	}

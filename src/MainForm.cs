@@ -302,7 +302,7 @@ public sealed class MainForm : Form
 		});
 	}
 
-	private static void OpenInBrowser(string url)
+	internal static void OpenInBrowser(string url)
 	{
 		// Only http, https and mailto addresses reach the shell. Anything else is ignored.
 		if (!url.StartsWith("https://") && !url.StartsWith("http://") && !url.StartsWith("mailto:")) return;

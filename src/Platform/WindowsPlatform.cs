@@ -2,7 +2,6 @@ using MiteTec.Agent.Checks;
 using MiteTec.Agent.Core;
 using MiteTec.Agent.Hardware;
 using NAudio.CoreAudioApi;
-using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
@@ -78,12 +77,8 @@ public sealed class WindowsPlatform : IPlatform
 		SystemParametersInfo(SetDesktopWallpaper, 0, imagePath, UpdateIniFile | SendChange);
 	}
 
-	public void OpenUrl(string url)
-	{
-		// The same rule as the window's own links: only http, https and mailto reach the shell.
-		if (!url.StartsWith("https://") && !url.StartsWith("http://") && !url.StartsWith("mailto:")) return;
-		Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
-	}
+	/// <summary>The same rule as the window's own links: only http, https and mailto reach the shell.</summary>
+	public void OpenUrl(string url) => MainForm.OpenInBrowser(url);
 
 	public void Notify(string title, string text)
 	{

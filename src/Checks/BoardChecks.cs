@@ -78,32 +78,38 @@ public static class BoardChecks
         var watch = Stopwatch.StartNew();
         var charger = 0;
         var lostUnderLoad = false;
-        while (watch.Elapsed < TimeSpan.FromSeconds(30) && !cancel.IsCancellationRequested)
+        try
         {
-            await Task.Delay(1000);
-            var battery2 = BatteryReader.ReadPower();
-            double? watts = null;
-            if (battery2?.RateMw is { } rate) watts = Math.Round(rate / 1000.0, 1);
-            // The charger counts as lost only when the first read showed AC connected and a later
-            // sample shows it disconnected. A null sample is ignored.
-            if (!onBattery && battery!.AcConnected && battery2 is { AcConnected: false })
+            while (watch.Elapsed < TimeSpan.FromSeconds(30) && !cancel.IsCancellationRequested)
             {
-                lostUnderLoad = true;
-                charger++;
+                await Task.Delay(1000);
+                var battery2 = BatteryReader.ReadPower();
+                double? watts = null;
+                if (battery2?.RateMw is { } rate) watts = Math.Round(rate / 1000.0, 1);
+                // The charger counts as lost only when the first read showed AC connected and a later
+                // sample shows it disconnected. A null sample is ignored.
+                if (!onBattery && battery!.AcConnected && battery2 is { AcConnected: false })
+                {
+                    lostUnderLoad = true;
+                    charger++;
+                }
+                live.Add(new JsonObject
+                {
+                    ["t"] = (int)Math.Round(watch.Elapsed.TotalSeconds),
+                    ["rate_w"] = watts,
+                    ["volt"] = battery2?.VoltageMv is { } v ? Math.Round(v / 1000.0, 2) : null,
+                });
+                await SendProgress(watch, live, progress);
             }
-            live.Add(new JsonObject
-            {
-                ["t"] = (int)Math.Round(watch.Elapsed.TotalSeconds),
-                ["rate_w"] = watts,
-                ["volt"] = battery2?.VoltageMv is { } v ? Math.Round(v / 1000.0, 2) : null,
-            });
-            await SendProgress(watch, live, progress);
         }
-        stop.Cancel();
-        // Each join waits at most two seconds. Workers see the stop only between 50000-iteration
-        // batches.
-        foreach (var thread in workers) thread.Join(2000);
-        File.Delete(flag);
+        finally
+        {
+            stop.Cancel();
+            // Each join waits at most two seconds. Workers see the stop only between 50000-iteration
+            // batches.
+            foreach (var thread in workers) thread.Join(2000);
+            File.Delete(flag);
+        }
 
         result.Data["crashed_during_last_test"] = crashedBefore;
         if (crashed >= 0) result.Data["unexpected_shutdowns_30_days"] = crashed;

@@ -17,20 +17,26 @@ public static class CpuCheck
         var workers = BoardChecks.BurnEveryCore(stop.Token);
         var speeds = new List<double>();
         var watch = Stopwatch.StartNew();
-        while (watch.Elapsed < TimeSpan.FromSeconds(30) && !cancel.IsCancellationRequested)
+        try
         {
-            await Task.Delay(1000);
-            // The processor's performance counter is a percent of its rated speed, over 100 while it boosts.
-            var performance = Wmi.Number(Wmi.First(
-                "SELECT PercentProcessorPerformance FROM Win32_PerfFormattedData_Counters_ProcessorInformation WHERE Name = '_Total'"),
-                "PercentProcessorPerformance");
-            var mhz = Math.Round(performance * maxMhz / 100.0);
-            speeds.Add(mhz);
-            live.Add(new JsonObject { ["t"] = (int)Math.Round(watch.Elapsed.TotalSeconds), ["mhz"] = mhz });
-            await BoardChecks.SendProgress(watch, live, progress);
+            while (watch.Elapsed < TimeSpan.FromSeconds(30) && !cancel.IsCancellationRequested)
+            {
+                await Task.Delay(1000);
+                // The processor's performance counter is a percent of its rated speed, over 100 while it boosts.
+                var performance = Wmi.Number(Wmi.First(
+                    "SELECT PercentProcessorPerformance FROM Win32_PerfFormattedData_Counters_ProcessorInformation WHERE Name = '_Total'"),
+                    "PercentProcessorPerformance");
+                var mhz = Math.Round(performance * maxMhz / 100.0);
+                speeds.Add(mhz);
+                live.Add(new JsonObject { ["t"] = (int)Math.Round(watch.Elapsed.TotalSeconds), ["mhz"] = mhz });
+                await BoardChecks.SendProgress(watch, live, progress);
+            }
         }
-        stop.Cancel();
-        foreach (var thread in workers) thread.Join(2000);
+        finally
+        {
+            stop.Cancel();
+            foreach (var thread in workers) thread.Join(2000);
+        }
 
         var held = CpuVerdict.HeldPercent(speeds);
         result.Data["max_mhz"] = maxMhz;

@@ -40,6 +40,13 @@ public static class DiskSpeed {
     [DllImport("libc", SetLastError = true)]
     static extern int fcntl(nint handle, int command, int value);
 
+    // Linux has neither: the nearest is advice on the open file to drop the copy it holds of it, so
+    // each pass starts from the drive rather than from what the pass before left behind.
+    const int LinuxDropCache = 4;   // POSIX_FADV_DONTNEED
+
+    [DllImport("libc", SetLastError = true)]
+    static extern int posix_fadvise(nint handle, long offset, long length, int advice);
+
     // The result of measuring, or nothing when there is not enough room to run it.
     //
     // It runs inside `disks` in the background, so the result is put on the first drive rather than
@@ -130,6 +137,7 @@ public static class DiskSpeed {
         // the aligned buffer as given (0 would too on .NET, but .NET Framework refuses it).
         var stream = new FileStream(file, mode, access, FileShare.None, bufferSize: 1, options);
         if (OperatingSystem.IsMacOS()) fcntl(stream.SafeFileHandle.DangerousGetHandle(), MacNoCache, 1);
+        if (OperatingSystem.IsLinux()) posix_fadvise(stream.SafeFileHandle.DangerousGetHandle(), 0, 0, LinuxDropCache);
         return stream;
     }
 

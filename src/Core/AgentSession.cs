@@ -54,6 +54,8 @@ public sealed class AgentSession
     /// <summary>Set when a pairing that is not an "account" one was approved: its token lasts one inspection.</summary>
     private bool _approvedForOneRun;
     private string _localCode = "";
+    /// <summary>Guards the local inspection files against a sync and the heartbeat queueing them at once.</summary>
+    private readonly object _localLock = new();
     private JsonObject _localChecks = new();
 
     /// <summary>a machine in "without an account", fully offline from the start, with no sign-in at all</summary>
@@ -489,7 +491,8 @@ public sealed class AgentSession
             File.WriteAllText(Path.Combine(LocalFolder, _localCode + ".json"), document.ToJsonString());
             _api?.Log("saved     " + _localCode + " · without internet, waits for an account");
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        // The inspection stays open, so finishing it again can still save it.
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { throw new AgentError("save_failed", ex.Message); }
     }
 
     /// <summary>
@@ -568,7 +571,9 @@ public sealed class AgentSession
     {
         if (!CanUploadLocal() || !Directory.Exists(LocalFolder)) return;
         // GetFiles looks only at the top folder, so files already moved into "sent" are never
-        // picked up again.
+        // picked up again. The heartbeat runs on a pool thread: one run at a time, so a file is
+        // moved before the other run lists the folder.
+        lock (_localLock)
         foreach (var file in Directory.GetFiles(LocalFolder, "*.json"))
         {
             // A value of the wrong JSON kind throws InvalidOperationException from AsObject or

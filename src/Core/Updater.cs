@@ -131,6 +131,9 @@ public static class Updater
         var oldExe = Path.Combine(paths.Root, OldExeName);
         var web = paths.WebRoot;
         var oldWeb = web + ".old";
+        // Set once this attempt has moved the front-end aside. Before that, a .old folder is one an
+        // earlier update left, and putting it back would replace the current front-end.
+        var movedAside = false;
 
         try
         {
@@ -165,6 +168,7 @@ public static class Updater
             // The old folder is moved aside before the new one takes its name. If the second move
             // fails, RollBack moves the old one back.
             Directory.Move(web, oldWeb);
+            movedAside = true;
             Directory.Move(newCopy, web);
 
             // Windows lets the running file be renamed but not deleted. The new file is copied
@@ -176,7 +180,7 @@ public static class Updater
         }
         catch (Exception)
         {
-            RollBack(exe, oldExe, web, oldWeb);
+            if (movedAside) RollBack(exe, oldExe, web, oldWeb);
             return false;
         }
         finally

@@ -126,7 +126,7 @@ public sealed class BatteryReader
 
         int charge = (int)Wmi.Number(battery, "EstimatedChargeRemaining");
         int state = (int)Wmi.Number(battery, "BatteryStatus");
-        // The battery's own report comes first. Without it, 2 is on the charger and 6 and up
+        // The battery's own report comes first. Without it, 2 is on the charger and 6 to 9
         // are charging on it (which is why a machine reads CHARGING and 86% at the same
         // time - it is filling back up).
         bool ac;
@@ -135,13 +135,13 @@ public sealed class BatteryReader
         if (Wmi.Has(status, "PowerOnline"))
             ac = Wmi.Bool(status, "PowerOnline");
         else
-            ac = state == 2 || state >= 6;
+            ac = state == 2 || state is >= 6 and <= 9;
 
         bool charging;
         if (Wmi.Has(status, "Charging"))
             charging = Wmi.Bool(status, "Charging");
         else
-            charging = state >= 6;
+            charging = state is >= 6 and <= 9;
 
         // Positive while charging, negative while draining. The gauge puts the same reading
         // in whichever of the two is the moving one and writes zero in the other, which is

@@ -142,8 +142,8 @@ public static class DeviceReader
     /// </summary>
     public static string RamType(long code) => code switch
     {
-        20 => "DDR",
-        21 => "DDR2",
+        18 => "DDR",
+        19 => "DDR2",
         24 => "DDR3",
         26 => "DDR4",
         29 => "LPDDR3",

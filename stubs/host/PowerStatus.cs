@@ -1,6 +1,6 @@
 // A plain stand-in for Windows Forms' SystemInformation.PowerStatus, which Mono does not implement: the power
 // line and charge are Windows's own answer. Here they are read from the battery that the WMI stand-in
-// describes (Win32_Battery), with Windows's meanings: BatteryStatus 2 is on the charger and 6 and up are
+// describes (Win32_Battery), with Windows's meanings: BatteryStatus 2 is on the charger and 6 to 9 are
 // charging on it; a machine without a battery is on the mains with an unknown (255) charge.
 using System.Management;
 
@@ -18,8 +18,8 @@ public static class SystemInformation
 			var charge = Convert.ToInt32(battery["EstimatedChargeRemaining"] ?? 255);
 			var state = Convert.ToInt32(battery["BatteryStatus"] ?? 0);
 			var level = charge > 66 ? BatteryChargeStatus.High : charge < 33 ? BatteryChargeStatus.Low : 0;
-			return new PowerStatus(state == 2 || state >= 6 ? PowerLineStatus.Online : PowerLineStatus.Offline,
-				state >= 6 ? level | BatteryChargeStatus.Charging : level, charge);
+			return new PowerStatus(state == 2 || state is >= 6 and <= 9 ? PowerLineStatus.Online : PowerLineStatus.Offline,
+				state is >= 6 and <= 9 ? level | BatteryChargeStatus.Charging : level, charge);
 		}
 	}
 }

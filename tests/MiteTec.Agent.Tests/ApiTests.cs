@@ -244,6 +244,11 @@ public class ApiTests
 		var code = agent.AskObject("start")["inspection_code"]!.GetValue<string>();
 		Assert.StartsWith("LOCAL-", code);
 		agent.Ask("submit", new JsonObject { ["key"] = "keyboard", ["result"] = new JsonObject { ["status"] = "passed" } });
+		// A file in the folder's place: the save fails, and the inspection stays open to be finished again.
+		var folder = Path.Combine(agent.Paths.DataFolder, "local_inspections");
+		File.WriteAllText(folder, "");
+		Assert.Equal("save_failed", agent.Refused("finish"));
+		File.Delete(folder);
 		Assert.True(agent.AskObject("finish")["local"]!.GetValue<bool>());
 		Assert.Equal(1, agent.AskObject("sync_status")["local"]!.GetValue<int>());
 
@@ -315,5 +320,12 @@ public class ApiTests
 
 		api.Server.Stop();
 		Assert.Equal((null, false), Updater.Check(agent.Paths).GetAwaiter().GetResult());
+
+		// A download that fails leaves the front-end alone, even beside one an earlier update left.
+		File.WriteAllText(Path.Combine(agent.Paths.WebRoot, "index.html"), "current");
+		Directory.CreateDirectory(agent.Paths.WebRoot + ".old");
+		File.WriteAllText(Path.Combine(agent.Paths.WebRoot + ".old", "index.html"), "earlier");
+		Assert.False(Updater.Apply(agent.Paths, update).GetAwaiter().GetResult());
+		Assert.Equal("current", File.ReadAllText(Path.Combine(agent.Paths.WebRoot, "index.html")));
 	}
 }

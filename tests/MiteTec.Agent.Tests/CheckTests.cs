@@ -103,6 +103,13 @@ public class CheckTests
 		Assert.Equal("laptop", result["data"]!["device_kind"]!.GetValue<string>());
 		Assert.False(result["data"]!["power_lost_under_load"]!.GetValue<bool>());
 		Assert.Equal(45.0, result["data"]!["samples"]![0]!["rate_w"]!.GetValue<double>());
+
+		// The page can't be told any more, as when the window closes: the test ends without a flag
+		// that would say at the next run that the device turned off.
+		using var agent = new Agent();
+		Assert.Throws<ObjectDisposedException>(() => new WindowsPlatform(agent.Paths).RunAuto("power", CancellationToken.None, new LiveSamples(),
+			_ => throw new ObjectDisposedException("window")).GetAwaiter().GetResult());
+		Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "mitetec_power_test.flag")));
 	}
 
 	[Fact]

@@ -199,8 +199,8 @@ public sealed class MainForm : Form
 		{
 			// Permissions are granted only to pages served from the virtual host. Every other
 			// origin is denied.
-			bool diagramAccess = new Uri(args.Uri).Host == Host;
-			args.State = diagramAccess ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Deny;
+			bool fromHost = new Uri(args.Uri).Host == Host;
+			args.State = fromHost ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Deny;
 		};
 		// Pop-ups never open inside the program.
 		core.NewWindowRequested += (_, args) => { args.Handled = true; OpenInBrowser(args.Uri); };

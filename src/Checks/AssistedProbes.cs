@@ -196,7 +196,7 @@ public static class AssistedProbes
 
         // screens counts desktop screens from Windows Forms, while monitors counts active monitors
         // from WMI. Mirrored displays can make the two differ.
-        var materialized = Wmi.Query(
+        var activeMonitors = Wmi.Query(
             "SELECT InstanceName FROM WmiMonitorBasicDisplayParams WHERE Active = TRUE", "root\\wmi");
         var hdmiMonitors = Wmi.Query(
             "SELECT InstanceName FROM WmiMonitorConnectionParams WHERE Active = TRUE AND VideoOutputTechnology = 5", "root\\wmi");
@@ -204,7 +204,7 @@ public static class AssistedProbes
         return new JsonObject
         {
             ["screens"]      = screens.Length,
-            ["monitors"]     = materialized.Count,
+            ["monitors"]     = activeMonitors.Count,
             ["hdmi_screens"] = hdmiMonitors.Count,
             ["resolutions"]  = resolutions,
         };

@@ -68,8 +68,8 @@ public static class BoardChecks
         File.WriteAllText(flag, DateTime.UtcNow.ToString("O"));
 
         var battery = BatteryReader.Read();
-        var onBattery = battery is null;
-        result.Data["device_kind"] = onBattery ? "desktop" : "laptop";
+        var noBattery = battery is null;
+        result.Data["device_kind"] = noBattery ? "desktop" : "laptop";
         live.Begin("power");
         // The linked source stops the workers either when the 30 seconds end or on outside
         // cancellation.
@@ -83,12 +83,12 @@ public static class BoardChecks
             while (watch.Elapsed < TimeSpan.FromSeconds(30) && !cancel.IsCancellationRequested)
             {
                 await Task.Delay(1000);
-                var battery2 = BatteryReader.ReadPower();
+                var power = BatteryReader.ReadPower();
                 double? watts = null;
-                if (battery2?.RateMw is { } rate) watts = Math.Round(rate / 1000.0, 1);
+                if (power?.RateMw is { } rate) watts = Math.Round(rate / 1000.0, 1);
                 // The charger counts as lost only when the first read showed AC connected and a later
                 // sample shows it disconnected. A null sample is ignored.
-                if (!onBattery && battery!.AcConnected && battery2 is { AcConnected: false })
+                if (!noBattery && battery!.AcConnected && power is { AcConnected: false })
                 {
                     lostUnderLoad = true;
                     charger++;
@@ -97,7 +97,7 @@ public static class BoardChecks
                 {
                     ["t"] = (int)Math.Round(watch.Elapsed.TotalSeconds),
                     ["rate_w"] = watts,
-                    ["volt"] = battery2?.VoltageMv is { } v ? Math.Round(v / 1000.0, 2) : null,
+                    ["volt"] = power?.VoltageMv is { } v ? Math.Round(v / 1000.0, 2) : null,
                 });
                 await SendProgress(watch, live, progress);
             }

@@ -104,11 +104,11 @@ public static class LockChecks {
 
     // BIOS setup password flag, read through each manufacturer's own WMI classes.
     static bool? BiosPassword() {
-        var hpEsxi = Wmi.Query("SELECT NameId, IsPasswordSet FROM PasswordObject", @"root\dcim\sysman\wmisecurity");
+        var dell = Wmi.Query("SELECT NameId, IsPasswordSet FROM PasswordObject", @"root\dcim\sysman\wmisecurity");
         // The first namespace that returns rows decides, and later ones are not asked: any entry
         // set means true, rows with none set mean false.
-        if (hpEsxi.Count > 0) {
-            foreach (var entry in hpEsxi)
+        if (dell.Count > 0) {
+            foreach (var entry in dell)
                 if (Wmi.Number(entry, "IsPasswordSet") == 1) return true;
             return false;
         }

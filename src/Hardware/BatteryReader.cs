@@ -149,10 +149,10 @@ public sealed class BatteryReader
         long? rate = null;
         if (Wmi.Has(status, "ChargeRate") || Wmi.Has(status, "DischargeRate"))
         {
-            long charge2 = Wmi.Number(status, "ChargeRate");
+            long chargeRate = Wmi.Number(status, "ChargeRate");
             long discharge = Wmi.Number(status, "DischargeRate");
             // When both are zero the rate is 0, not null.
-            rate = charge2 > 0 ? charge2 : -discharge;
+            rate = chargeRate > 0 ? chargeRate : -discharge;
         }
 
         // A rate no charger and no battery can produce is the gauge reading its own wrap-around

@@ -32,7 +32,7 @@ public static class GpuLoad
     /// </summary>
     private static double EngineLoad()
     {
-        var busiest = new System.Collections.Generic.Dictionary<string, double>();
+        var loadPerAdapter = new System.Collections.Generic.Dictionary<string, double>();
         foreach (var row in Wmi.Query(
             "SELECT Name, UtilizationPercentage FROM Win32_PerfFormattedData_GPUPerformanceCounters_GPUEngine",
             "root\\cimv2"))
@@ -40,16 +40,16 @@ public static class GpuLoad
             var name = Wmi.Text(row, "Name");
             // Only 3D engines count toward the load.
             if (!name.Contains("engtype_3D", System.StringComparison.OrdinalIgnoreCase)) continue;
-            var at = name.IndexOf("_phys", System.StringComparison.OrdinalIgnoreCase);
+            var phys = name.IndexOf("_phys", System.StringComparison.OrdinalIgnoreCase);
             var luid = name.IndexOf("luid_", System.StringComparison.OrdinalIgnoreCase);
             // The key runs from "luid_" up to "_phys". Names without that shape all pool under
             // "all".
-            var owner = luid >= 0 && at > luid ? name[luid..at] : "all";
-            busiest.TryGetValue(owner, out var so);
-            busiest[owner] = so + Wmi.Number(row, "UtilizationPercentage");
+            var owner = luid >= 0 && phys > luid ? name[luid..phys] : "all";
+            loadPerAdapter.TryGetValue(owner, out var sum);
+            loadPerAdapter[owner] = sum + Wmi.Number(row, "UtilizationPercentage");
         }
         // -1 marks "no counters", and Read then leaves "load" out.
-        return busiest.Count == 0 ? -1 : busiest.Values.Max();
+        return loadPerAdapter.Count == 0 ? -1 : loadPerAdapter.Values.Max();
     }
 
     /// <summary>

@@ -15,7 +15,7 @@ public static class GpuReader
 {
     public static List<JsonObject> Read()
     {
-        var card = new List<JsonObject>();
+        var cards = new List<JsonObject>();
         var advanced = DxgiAdapters.Read();
         foreach (var row in Wmi.Query(
             "SELECT Name, AdapterCompatibility, VideoProcessor, AdapterDACType, AdapterRAM, DriverVersion, DriverDate, " +
@@ -49,7 +49,7 @@ public static class GpuReader
 
             var displayType = drawable ? "full" : "render_only";
 
-            card.Add(new JsonObject
+            cards.Add(new JsonObject
             {
                 ["name"] = name,
                 ["manufacturer"] = Wmi.Text(row, "AdapterCompatibility"),
@@ -69,7 +69,7 @@ public static class GpuReader
                 ["windows_status"] = Wmi.Text(row, "Status"),
             });
         }
-        return card;
+        return cards;
     }
 
     private static string DriverDate(string value)

@@ -13,11 +13,11 @@ public static class UsbPortCounter {
     const uint OpenExisting = 3;
 
     // IOCTL codes of the USB hub driver
-    const uint IoctlUsbgdiGetDriverKeyName = 0x220420;
-    const uint IoctlUsbgdiGetDeviceInformationEx = 0x220448;
-    const uint IoctlUsbgdiGetHubInformationEx = 0x220454;
-    const uint IoctlUsbgdiGetPortConnectorProperties = 0x220458;
-    const uint IoctlUsbgdiGetConnectionInformationV2 = 0x22045C;
+    const uint IoctlUsbGetDriverKeyName = 0x220420;
+    const uint IoctlUsbGetDeviceInformationEx = 0x220448;
+    const uint IoctlUsbGetHubInformationEx = 0x220454;
+    const uint IoctlUsbGetPortConnectorProperties = 0x220458;
+    const uint IoctlUsbGetConnectionInformationV2 = 0x22045C;
 
     // supported protocol bits
     const uint Usb11 = 0x01;
@@ -142,7 +142,7 @@ public static class UsbPortCounter {
         var buffer = Marshal.AllocHGlobal(512);
         try {
             Clear(buffer, 512);
-            if (!DeviceIoControl(device, IoctlUsbgdiGetHubInformationEx, buffer, 512, buffer, 512, out _, IntPtr.Zero))
+            if (!DeviceIoControl(device, IoctlUsbGetHubInformationEx, buffer, 512, buffer, 512, out _, IntPtr.Zero))
                 return 0;
 
             int hubType = Marshal.ReadInt32(buffer, OffHubType);
@@ -159,7 +159,7 @@ public static class UsbPortCounter {
             for (int port = 1; port <= portCount; port++) {
                 Clear(buffer, 512);
                 Marshal.WriteInt32(buffer, OffPort, port);
-                if (!DeviceIoControl(device, IoctlUsbgdiGetPortConnectorProperties, buffer, 512, buffer, 512, out _, IntPtr.Zero))
+                if (!DeviceIoControl(device, IoctlUsbGetPortConnectorProperties, buffer, 512, buffer, 512, out _, IntPtr.Zero))
                     continue;
                 int status = Marshal.ReadInt32(buffer, OffStatus);
                 if ((status & UserConnectable) == 0)
@@ -184,7 +184,7 @@ public static class UsbPortCounter {
         Marshal.WriteInt32(buffer, OffPort, port);
         // If this query fails, the port is taken as holding no built-in device, so it is still
         // counted.
-        if (!DeviceIoControl(device, IoctlUsbgdiGetDeviceInformationEx, buffer, 512, buffer, 512,
+        if (!DeviceIoControl(device, IoctlUsbGetDeviceInformationEx, buffer, 512, buffer, 512,
                 out _, IntPtr.Zero))
             return false;
         // nothing is connected to the port
@@ -193,7 +193,7 @@ public static class UsbPortCounter {
 
         Clear(buffer, 512);
         Marshal.WriteInt32(buffer, OffPort, port);
-        if (!DeviceIoControl(device, IoctlUsbgdiGetDriverKeyName, buffer, 512, buffer, 512,
+        if (!DeviceIoControl(device, IoctlUsbGetDriverKeyName, buffer, 512, buffer, 512,
                 out _, IntPtr.Zero))
             return false;
         // The driver key name is UTF-16 from offset 8, after the port number and the length field.
@@ -292,7 +292,7 @@ public static class UsbPortCounter {
         Marshal.WriteInt32(buffer, OffLength, ConnectionInformationV2Size);
         // 7 = every version (1.1 | 2.0 | 3.0)
         Marshal.WriteInt32(buffer, OffSupportedUsbProtocols, 7);
-        if (!DeviceIoControl(device, IoctlUsbgdiGetConnectionInformationV2, buffer, ConnectionInformationV2Size,
+        if (!DeviceIoControl(device, IoctlUsbGetConnectionInformationV2, buffer, ConnectionInformationV2Size,
                 buffer, ConnectionInformationV2Size, out _, IntPtr.Zero))
             return Usb20;
         // The returned bits are the protocols the port supports. A port reporting only USB 3.0

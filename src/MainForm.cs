@@ -69,7 +69,7 @@ public sealed class MainForm : Form
 		if (Environment.GetCommandLineArgs().Contains("--updated")) return false;
 		// Reachability is ignored here, so an offline start simply continues with the current
 		// version.
-		UpdateInfo? update = (await Updater.Check(_paths)).Item1;
+		UpdateInfo? update = (await Updater.Check(_paths)).Update;
 		if (update == null) return false;
 		return await ApplyUpdate(update);
 	}

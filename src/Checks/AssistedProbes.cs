@@ -134,7 +134,7 @@ public static class AssistedProbes
         {
             // PortType is an array of codes. A connector counts once if any of its codes is USB,
             // and one with no array value is skipped.
-            if (c.TryGetValue("PortType", out var pt) && pt is ushort[] a && System.Linq.Enumerable.Contains(a, (ushort)16))
+            if (c.TryGetValue("PortType", out var pt) && pt is ushort[] a && a.Contains((ushort)16))
             {
                 physical++;
             }

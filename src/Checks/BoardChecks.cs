@@ -76,7 +76,6 @@ public static class BoardChecks
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancel);
         var workers = BurnEveryCore(stop.Token);
         var watch = Stopwatch.StartNew();
-        var charger = 0;
         var lostUnderLoad = false;
         try
         {
@@ -91,7 +90,6 @@ public static class BoardChecks
                 if (!noBattery && battery!.AcConnected && power is { AcConnected: false })
                 {
                     lostUnderLoad = true;
-                    charger++;
                 }
                 live.Add(new JsonObject
                 {

@@ -820,8 +820,7 @@ public sealed class AgentSession
         _pairSession = _pairSecret = null;
         _pairKind = "pair";
         StartHeartbeat();
-        var language = ProgramTexts.Language;
-        return new JsonObject { ["state"] = "approved", ["ready"] = ReadyState(language, false) };
+        return new JsonObject { ["state"] = "approved", ["ready"] = ReadyState(ProgramTexts.Language, false) };
     }
 
     /// <summary>the whole "what can we do here" answer, for both versions</summary>

@@ -228,7 +228,7 @@ public sealed class MainForm : Form
 	private Task<CoreWebView2Environment?> InstallWebView(string? browserFolder)
 	{
 		if (Dialogs.Show("webview_ask", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
-			OpenInBrowser("https://go.microsoft.com/fwlink/p/?LinkId=2124703");
+			OpenInBrowser(WebViewInstaller.DownloadUrl);
 		return Task.FromResult<CoreWebView2Environment?>(null);
 	}
 

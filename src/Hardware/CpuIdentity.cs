@@ -26,9 +26,8 @@ public static class CpuIdentity
     public static string RealName()
     {
         if (!X86Base.IsSupported) return "";
-        // int.MinValue has the bit pattern 0x80000000. The cast to uint makes the comparison
-        // unsigned.
-        if ((uint)X86Base.CpuId(int.MinValue, 0).Eax < LastNameLeaf) return "";
+        // The cast to uint makes the comparison unsigned.
+        if ((uint)X86Base.CpuId(unchecked((int)HighestExtendedLeaf), 0).Eax < LastNameLeaf) return "";
 
         var name = new List<byte>();
         for (uint leaf = FirstNameLeaf; leaf <= LastNameLeaf; leaf++)

@@ -290,8 +290,8 @@ public static class UsbPortCounter {
         // The inputs are the port number, the structure's own 16-byte length and the protocols
         // asked about.
         Marshal.WriteInt32(buffer, OffLength, ConnectionInformationV2Size);
-        // 7 = every version (1.1 | 2.0 | 3.0)
-        Marshal.WriteInt32(buffer, OffSupportedUsbProtocols, 7);
+        // Every version is asked about.
+        Marshal.WriteInt32(buffer, OffSupportedUsbProtocols, (int)(Usb11 | Usb20 | Usb30));
         if (!DeviceIoControl(device, IoctlUsbGetConnectionInformationV2, buffer, ConnectionInformationV2Size,
                 buffer, ConnectionInformationV2Size, out _, IntPtr.Zero))
             return Usb20;

@@ -59,7 +59,7 @@ public sealed class AgentSession
     private JsonObject _localChecks = new();
 
     /// <summary>a machine in "without an account", fully offline from the start, with no sign-in at all</summary>
-    private bool _local => _account?["local"]?.GetValue<bool>() ?? false;
+    private bool IsLocal => _account?["local"]?.GetValue<bool>() ?? false;
 
     /// <summary>live samples shared by the automatic checks and read back by the screen</summary>
     private readonly LiveSamples _live = new();
@@ -249,7 +249,7 @@ public sealed class AgentSession
         _digital = true;
         _api ??= new ApiClient(ProgramConfig.Read(_paths).ApiUrl + "/agent", "", new OfflineQueue(_paths.QueueFile));
         // working offline last time is no reason not to ask again now
-        if (_local) _account = null;
+        if (IsLocal) _account = null;
         if (_account != null)
         {
             ApiResult refreshed = await _api.Me();
@@ -505,7 +505,7 @@ public sealed class AgentSession
         // Falls back to the last inspection, so an insight can be asked for after Finish has
         // cleared the current one.
         var uuid = _inspectionUuid ?? _lastInspectionUuid;
-        if (_api == null || uuid == null || _local) throw new AgentError("ai_not_available");
+        if (_api == null || uuid == null || IsLocal) throw new AgentError("ai_not_available");
         // the server has to have every check before it can speak about them
         await _api.FlushQueue();
         ApiResult asked = await _api.AiAssist(uuid, key);
@@ -561,7 +561,7 @@ public sealed class AgentSession
     {
         // Never while an inspection is running, and never into a local placeholder account. A USB
         // account is always enough. A digital one must be free or signed in.
-        if (_account == null || _local || IsInspecting) return false;
+        if (_account == null || IsLocal || IsInspecting) return false;
         if (_account["usb"] != null) return true;
         var digital = _account["digital"];
         return digital != null && (digital["free"]?.GetValue<bool>() == true || digital["signed_in"]?.GetValue<bool>() == true);
@@ -858,7 +858,7 @@ public sealed class AgentSession
         _device ??= _platform.ReadDevice();
         // No account at all, nothing to send into anywhere; everything is kept on this computer
         // instead and uploaded the next time someone signs in on it.
-        if (_local) return StartLocal();
+        if (IsLocal) return StartLocal();
         _inspectionUuid = Guid.NewGuid().ToString();
         // Kept only for inspections that go to the API. AiAssist refuses local ones anyway.
         _lastInspectionUuid = _inspectionUuid;
@@ -1004,7 +1004,7 @@ public sealed class AgentSession
         // the API and the locally saved checks.
         await PushBattery(force: true);
         StopBatterySampling();
-        if (_local) return FinishLocal();
+        if (IsLocal) return FinishLocal();
         var body = new JsonObject { ["finished_at"] = DateTime.UtcNow.ToString("O") };
         if (payload["note"] is { } note) body["note"] = note.DeepClone();
 
@@ -1027,7 +1027,7 @@ public sealed class AgentSession
         // Cancelling when no inspection is running does nothing.
         if (_inspectionUuid == null) return new JsonObject();
         StopBatterySampling();
-        if (!_local) await _api!.SendOrQueue(HttpMethod.Post, "/inspections/" + _inspectionUuid + "/cancel", new JsonObject());
+        if (!IsLocal) await _api!.SendOrQueue(HttpMethod.Post, "/inspections/" + _inspectionUuid + "/cancel", new JsonObject());
         _inspectionUuid = null;
         ForgetDigitalApproval();
         return new JsonObject();
@@ -1129,7 +1129,7 @@ public sealed class AgentSession
     private async Task<ApiResult> SendCheck(string key, JsonObject body)
     {
         RequireInspection();
-        if (_local)
+        if (IsLocal)
         {
             // Only the last body for each key is kept, so a "running" entry is replaced by the
             // final result.

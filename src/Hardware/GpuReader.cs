@@ -16,7 +16,7 @@ public static class GpuReader
     public static List<JsonObject> Read()
     {
         var cards = new List<JsonObject>();
-        var advanced = DxgiAdapters.Read();
+        var dxgiAdapters = DxgiAdapters.Read();
         foreach (var row in Wmi.Query(
             "SELECT Name, AdapterCompatibility, VideoProcessor, AdapterDACType, AdapterRAM, DriverVersion, DriverDate, " +
             "CurrentHorizontalResolution, CurrentVerticalResolution, CurrentRefreshRate, MaxRefreshRate, CurrentBitsPerPixel, " +
@@ -28,7 +28,7 @@ public static class GpuReader
 
             // Matching is by exact name. Two cards with the same name both get the first DXGI
             // entry.
-            var dxgi = advanced.FirstOrDefault(item => item.Name == name);
+            var dxgi = dxgiAdapters.FirstOrDefault(item => item.Name == name);
             // This is the 32-bit-limited WMI figure. It stays only when DXGI has no matching
             // adapter.
             var dedicated = Wmi.Number(row, "AdapterRAM") / 1024 / 1024;
